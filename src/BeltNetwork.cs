@@ -458,7 +458,7 @@ namespace UtilityBelt
                 var state = ServerStates[tracked.Key];
                 if (!NativeEquipped(z) && EquippedStates.TryGetValue(tracked.Key, out var equipped) && equipped.NativeEquipped) { equipped.NativeEquipped = false; Snapshot(0, tracked.Key, state); }
                 Online[tracked.Key] = (tracked.Value.Peer, tracked.Value.Player, z.GetPosition());
-                if (z.GetBool(ZDOVars.s_dead)) Dead.Add(tracked.Key); else Dead.Remove(tracked.Key);
+                if (z.GetBool(ZDOVars.s_dead)) { if (Dead.Add(tracked.Key) && !Plugin.KeepOnDeath.Value) DropContents(tracked.Key, z.GetPosition()); } else Dead.Remove(tracked.Key);
             }
         }
         public static bool NativeEquipped(ZDO player) => player.GetInt(ZDOVars.s_utilityItem, 0) == "OdinsBelt".GetStableHashCode();

@@ -143,8 +143,8 @@ public static class BeltUI
             var item = state?.Get(pair.Key);
             bool enabled = item != null && Plugin.ItemEnabled(item);
             pair.Value.gameObject.SetActive(item != null);
-            pair.Value.GetComponentInChildren<Text>().text = enabled && state!.IsActive(pair.Key) ? "ON" : "OFF";
-            pair.Value.GetComponentInChildren<Text>().color = (state?.IsActive(pair.Key) ?? false) && enabled ? new Color(1f, .82f, .32f) : new Color(.65f, .65f, .65f);
+            pair.Value.GetComponentInChildren<Text>(true).text = enabled && state!.IsActive(pair.Key) ? "ON" : "OFF";
+            pair.Value.GetComponentInChildren<Text>(true).color = (state?.IsActive(pair.Key) ?? false) && enabled ? new Color(1f, .82f, .32f) : new Color(.65f, .65f, .65f);
             pair.Value.interactable = enabled && state != null && state.Get(pair.Key) != null && BeltNetwork.Ready && !BeltNetwork.Busy;
         }
         if (status) status.text = state == null || !BeltNetwork.Ready ? "Synchronizing belt with server..." : state.OverflowCount > 0 ? state.OverflowCount + " saved keys waiting for an empty key slot" : BeltNetwork.LastMessage;

@@ -64,3 +64,10 @@ public sealed class BeltLanternSwing : MonoBehaviour
  public Transform Anchor;
  void FixedUpdate(){if(!Anchor){Destroy(gameObject);return;}var body=GetComponent<Rigidbody>();if(Vector3.Distance(body.position,Anchor.position)>1){body.position=Anchor.position-Vector3.up*.053f;body.rotation=Anchor.rotation;body.linearVelocity=Vector3.zero;body.angularVelocity=Vector3.zero;}}
 }
+
+// Destroys the mesh generated beside it once it is itself destroyed.
+public sealed class BeltMeshCleanup : MonoBehaviour
+{
+ public Mesh Mesh;
+ void OnDestroy(){if(Mesh)Destroy(Mesh);}
+}
