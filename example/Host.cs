@@ -49,7 +49,7 @@ namespace Example
             for (int frame = 0, quiet = 0; frame < 60 && quiet < 5; frame++)
             {
                 PlayerLoop.RunFrame(Frame);
-                if (Player && Player.m_customData.ContainsKey("selbedor.odinsbelt.pending")) { quiet = 0; System.Threading.Thread.Sleep(5); }
+                if (Player && Player.m_customData.ContainsKey("selbedor.odinsbelt.pending")) { quiet = 0; System.Threading.Thread.Sleep(frame < 10 ? 5 : 50); }
                 else quiet++;
             }
         }
