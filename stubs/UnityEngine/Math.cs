@@ -7,9 +7,6 @@ namespace UnityEngine {
  public struct Vector2 {
   public float x, y;
   public Vector2(float x, float y) { this.x = x; this.y = y; }
-  public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-  public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-  public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
  }
 
  public struct Vector3 : IEquatable<Vector3> {
@@ -68,7 +65,6 @@ namespace UnityEngine {
  public struct Matrix4x4 {
   internal N.Matrix4x4 n;
   Matrix4x4(N.Matrix4x4 n) { this.n = n; }
-  public static Matrix4x4 identity => new(N.Matrix4x4.Identity);
   public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) =>
    new(N.Matrix4x4.CreateScale(s.x, s.y, s.z) * N.Matrix4x4.CreateFromQuaternion(new N.Quaternion(q.x, q.y, q.z, q.w)) * N.Matrix4x4.CreateTranslation(pos.x, pos.y, pos.z));
   public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new(b.n * a.n);
@@ -76,7 +72,6 @@ namespace UnityEngine {
   public Quaternion rotation { get { N.Matrix4x4.Decompose(n, out _, out var q, out _); return Quaternion.From(q); } }
   internal Vector3 Diagonal => new(n.M11, n.M22, n.M33);
   public Vector3 MultiplyPoint3x4(Vector3 p) { var v = N.Vector3.Transform(new N.Vector3(p.x, p.y, p.z), n); return new(v.X, v.Y, v.Z); }
-  public Vector3 MultiplyPoint(Vector3 p) { var v = N.Vector4.Transform(new N.Vector4(p.x, p.y, p.z, 1), n); return new(v.X / v.W, v.Y / v.W, v.Z / v.W); }
  }
 
  public struct Bounds {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine {
- public enum FindObjectsSortMode { None, InstanceID }
+ public enum FindObjectsSortMode { None }
  public enum PrimitiveType { Sphere }
 
  public class Object {
@@ -200,9 +200,7 @@ namespace UnityEngine {
  }
 
  public static class Time {
-  public static float time { get; internal set; }
   public static float unscaledTime { get; internal set; }
-  public static float deltaTime { get; internal set; }
  }
  public enum KeyCode { Escape = 27, E = 101 }
  public static class Input {
@@ -214,7 +212,7 @@ namespace UnityEngine {
  public static class PlayerLoop {
   static readonly Dictionary<(Type, string), MethodInfo> Methods = new();
   public static void RunFrame(float deltaTime) {
-   Time.deltaTime = deltaTime; Time.time += deltaTime; Time.unscaledTime += deltaTime;
+   Time.unscaledTime += deltaTime;
    foreach (var n in new[] { "FixedUpdate", "Update", "LateUpdate" })
     foreach (var b in Object.Live.OfType<MonoBehaviour>().Where(On).ToArray()) if (On(b)) Call(b, n);
    Input.EndFrame();

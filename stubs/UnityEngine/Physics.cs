@@ -13,7 +13,7 @@ namespace UnityEngine {
   public Vector3 center { get; set; }
   public Vector3 size { get; set; } = Vector3.one;
  }
- public sealed class SphereCollider : Collider { public float radius { get; set; } = .5f; }
+ public sealed class SphereCollider : Collider { }
  public sealed class Rigidbody : Component {
   public bool isKinematic { get; set; }
   public bool useGravity { get; set; } = true;

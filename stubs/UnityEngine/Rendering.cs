@@ -16,7 +16,6 @@ namespace UnityEngine {
   int[] tri = { };
   static T[] C<T>(T[] a) => (T[])a.Clone();
   public Vector3[] vertices { get => C(v); set { v = C(value); RecalculateBounds(); } }
-  public Vector3[] normals { get => C(nrm); set => nrm = C(value); }
   public Vector2[] uv { get => C(uvs); set => uvs = C(value); }
   public int[] triangles { get => C(tri); set => tri = C(value); }
   public Matrix4x4[] bindposes { get; set; } = { };
@@ -40,7 +39,6 @@ namespace UnityEngine {
 
  public sealed class MeshFilter : Component {
   public Mesh sharedMesh { get; set; }
-  public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
  }
  public class Renderer : Component {
   Material[] mats = { };
@@ -65,7 +63,6 @@ namespace UnityEngine {
  public sealed class MaterialPropertyBlock {
   internal Dictionary<string, Color> colors = new();
   public void SetColor(string name, Color value) => colors[name] = value;
-  public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
  }
 
  public sealed class Shader : Object {
@@ -87,7 +84,6 @@ namespace UnityEngine {
   public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
   public bool HasProperty(string name) => shader.properties.Contains(name);
   public void SetFloat(string name, float value) => values[name] = value;
-  public float GetFloat(string name) => values.TryGetValue(name, out var v) ? (float)v : 0;
   public void SetColor(string name, Color value) => values[name] = value;
   public Color GetColor(string name) => values.TryGetValue(name, out var v) ? (Color)v : default;
   public void SetTexture(string name, Texture value) => values[name] = value;
@@ -112,7 +108,6 @@ namespace UnityEngine {
   public void SetPixel(int x, int y, Color color) => px[y * width + x] = color;
   public Color GetPixel(int x, int y) => px[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
   public void SetPixels(Color[] colors) => colors.CopyTo(px, 0);
-  public Color[] GetPixels() => (Color[])px.Clone();
   public Color GetPixelBilinear(float u, float v) {
    float x = u * width - .5f, y = v * height - .5f;
    int x0 = (int)MathF.Floor(x), y0 = (int)MathF.Floor(y);
@@ -121,12 +116,11 @@ namespace UnityEngine {
    return Mix(Mix(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), Mix(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
   }
   public void Apply() { }
-  internal override Object Dup() { var t = (Texture2D)base.Dup(); t.px = GetPixels(); return t; }
+  internal override Object Dup() { var t = (Texture2D)base.Dup(); t.px = (Color[])px.Clone(); return t; }
  }
  public sealed class Sprite : Object {
   public Texture2D texture { get; private set; }
-  public Rect rect { get; private set; }
-  public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100) => new() { texture = texture, rect = rect };
+  public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100) => new() { texture = texture };
  }
  public sealed class Font : Object { }
 
@@ -139,9 +133,7 @@ namespace UnityEngine {
  }
  public struct LOD { public Renderer[] renderers; }
  public sealed class LODGroup : Component {
-  LOD[] lods = { };
-  public LOD[] GetLODs() => (LOD[])lods.Clone();
-  public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
+  public LOD[] GetLODs() => new LOD[0];
  }
  public sealed class Animator : Behaviour {
   Dictionary<string, bool> bools = new();

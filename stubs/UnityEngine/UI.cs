@@ -59,7 +59,6 @@ namespace UnityEngine.EventSystems {
  public class EventSystem : MonoBehaviour {
   public static EventSystem current { get; set; }
   public GameObject currentSelectedGameObject { get; set; }
-  void Awake() => current = this;
  }
 }
 
