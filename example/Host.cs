@@ -131,8 +131,9 @@ namespace Example
         }
         static ItemDrop.ItemData Find(string prefab)
         {
-            var item = Prefab(prefab) ? Items.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab) : null;
-            if (Prefab(prefab) && item == null) Console.WriteLine($"There is no {prefab} in the inventory.");
+            if (!Prefab(prefab)) return null;
+            var item = Items.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab);
+            if (item == null) Console.WriteLine($"There is no {prefab} in the inventory.");
             return item;
         }
         InventoryGrid Grid()
