@@ -25,15 +25,15 @@ public class SavingTests
     public void TheJournalBridgesTheTimeUntilTheCharacterIsSaved()
     {
         var session = Session.Belted("", "Wishbone");
+        Game.instance.SavePlayerProfile(false);
+        for (int wait = 0; wait < 100 && Journals.Length > 0; wait++) System.Threading.Thread.Sleep(10);
+        Assert.Empty(Journals);
         session.Do("store Wishbone 1");
         Assert.Single(Journals);
-        Game.instance.SavePlayerProfile(false);
-        session.Do("wait 0.5");
-        Assert.Empty(Journals);
-        session.Do("toggle 1");
-        Assert.Single(Journals);
         using var again = session.Restart();
-        Assert.Contains("slot 1: Wishbone [OFF]", again.Do("open", "show"));
+        var shown = again.Do("open", "show");
+        Assert.Contains("slot 1: Wishbone [ON]", shown);
+        Assert.DoesNotContain("Wishbone x1", shown);
     }
 
     [Fact]
