@@ -19,7 +19,7 @@ namespace Example
     public sealed class Host : IDisposable
     {
         const float Frame = .1f;
-        readonly GameObject manager, world;
+        readonly GameObject manager;
         readonly InventoryGui gui;
         readonly Transform workbench;
 
@@ -29,7 +29,7 @@ namespace Example
             manager.AddComponent<Jotunn.Main>();
             foreach (var type in Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "OdinsBelt.dll")).GetTypes())
                 if (type.IsSubclassOf(typeof(BaseUnityPlugin)) && type.GetCustomAttribute<BepInPlugin>() != null) manager.AddComponent(type);
-            world = new GameObject("_GameMain", typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB), typeof(Game));
+            var world = new GameObject("_GameMain", typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB), typeof(Game));
             gui = new GameObject("InventoryGui", typeof(RectTransform), typeof(InventoryGui)).GetComponent<InventoryGui>();
             gui.transform.SetParent(world.transform, false);
             Game.instance.SpawnPlayer(new Vector3(0, 30, 0));
@@ -42,7 +42,7 @@ namespace Example
         static string Name(ItemDrop.ItemData item) => Localization.instance.Localize(item.m_shared.m_name);
         object Held() => typeof(InventoryGui).GetField("m_dragItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gui);
 
-        public static void Frames(float seconds) { for (float t = 0; t < seconds - .001f; t += Frame) PlayerLoop.RunFrame(Frame); }
+        static void Frames(float seconds) { for (float t = 0; t < seconds - .001f; t += Frame) PlayerLoop.RunFrame(Frame); }
         // Runs frames until the belt has no transfer in flight and a few frames more, at most a few seconds.
         static void Settle()
         {
@@ -70,8 +70,8 @@ namespace Example
             {
                 case "give":
                     if (Prefab(words[1]) is not { } given) break;
-                    var gift = given.m_itemData.Clone(); gift.m_stack = words.Length > 2 ? int.Parse(words[2]) : 1;
-                    Console.WriteLine(Items.AddItem(gift) ? $"Got {gift.m_stack} {Name(gift)}." : "The inventory is full.");
+                    var gift = given.m_itemData.Clone(); int count = gift.m_stack = words.Length > 2 ? int.Parse(words[2]) : 1;
+                    Console.WriteLine(Items.AddItem(gift) ? $"Got {count} {Name(gift)}." : "The inventory is full.");
                     break;
                 case "craft": Craft(words[1]); break;
                 case "rclick":

@@ -13,15 +13,14 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID, Name, Version;
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public string GUID, Name;
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID;
-        public BepInDependency(string guid) { DependencyGUID = guid; }
+        public BepInDependency(string guid) { }
     }
 
     public static class Paths
