@@ -11,7 +11,7 @@ namespace UnityEngine {
  public enum LightShadows { None }
 
  public sealed class Mesh : Object {
-  Vector3[] v = { }, nrm = { };
+  Vector3[] v = { };
   Vector2[] uvs = { };
   int[] tri = { };
   static T[] C<T>(T[] a) => (T[])a.Clone();
@@ -27,14 +27,8 @@ namespace UnityEngine {
   public void SetTriangles(List<int> triangles, int submesh) => tri = triangles.ToArray();
   public void SetUVs(int channel, List<Vector2> uvs) => this.uvs = uvs.ToArray();
   public void RecalculateBounds() { var b = new Bounds(v.Length > 0 ? v[0] : default, Vector3.zero); foreach (var p in v) b.Encapsulate(p); bounds = b; }
-  public void RecalculateNormals() {
-   var n = new Vector3[v.Length];
-   for (int i = 0; i + 2 < tri.Length; i += 3) {
-    var f = Vector3.Cross(v[tri[i + 1]] - v[tri[i]], v[tri[i + 2]] - v[tri[i]]);
-    n[tri[i]] += f; n[tri[i + 1]] += f; n[tri[i + 2]] += f;
-   }
-   nrm = n.Select(x => x.normalized).ToArray();
-  }
+  // Normals only serve lighting, and nothing is drawn here.
+  public void RecalculateNormals() { }
  }
 
  public sealed class MeshFilter : Component {
