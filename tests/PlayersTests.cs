@@ -52,7 +52,10 @@ public class PlayersTests
         guest.Character.GetInventory().AddItem(belt);
         guest.Character.EquipItem(belt);
         guest.Send(0, wearing: true);
-        Assert.Contains("Belt model on player 202020202: Shared Sailing Progression leather band", session.Do("wait 1", "show"));
+        var shown = session.Do("wait 1", "show");
+        Assert.Contains("Belt model on player 202020202: Shared Sailing Progression leather band", shown);
+        Assert.Contains("Inventory:\nStatus effects: none", shown);
+        Assert.Contains("Belt model on player 101010101: none", shown);
         guest.Character.UnequipItem(belt);
         Assert.Contains("Belt model on player 202020202: none", session.Do("wait 1", "show"));
     }

@@ -7,8 +7,9 @@ using UnityEngine;
 public class Character : MonoBehaviour
 {
     protected ZNetView m_nview;
-    protected readonly SEMan m_seman = new();
-    void Awake() => m_nview = GetComponent<ZNetView>();
+    protected SEMan m_seman;
+    // What a character makes for itself in Awake is each copy's own.
+    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_seman = new(); }
     void Update() { if (m_nview.IsValid()) m_nview.GetZDO().SetPosition(transform.position); }
     public SEMan GetSEMan() => m_seman;
     public ZDOID GetZDOID() => m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
@@ -20,9 +21,10 @@ public class Character : MonoBehaviour
 // Equips one utility item; its prefab's hash goes to the ZDO and its equip effect to the status effects.
 public class Humanoid : Character
 {
-    protected readonly Inventory m_inventory = new("Inventory", null, 8, 4);
+    protected Inventory m_inventory;
     protected ItemDrop.ItemData m_utilityItem;
     HashSet<StatusEffect> m_equipmentStatusEffects = new();
+    protected override void Awake() { base.Awake(); m_inventory = new("Inventory", null, 8, 4); }
     public Inventory GetInventory() => m_inventory;
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui) { if (item.m_equipped) UnequipItem(item); else EquipItem(item); }
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -60,6 +62,7 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
     public Dictionary<string, string> m_customData = new();
+    protected override void Awake() { base.Awake(); m_customData = new(); }
     void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
     public void SetLocalPlayer() => m_localPlayer = this;
     public long GetPlayerID() => m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID) : 0;

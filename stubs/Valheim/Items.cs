@@ -9,6 +9,7 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new();
     public bool m_autoPickup = true, m_autoDestroy = true;
+    void Awake() => m_itemData = m_itemData.Clone();
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
