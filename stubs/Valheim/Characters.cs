@@ -61,7 +61,7 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    public Dictionary<string, string> m_customData = new();
+    public Dictionary<string, string> m_customData;
     protected override void Awake() { base.Awake(); m_customData = new(); }
     void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
     public void SetLocalPlayer() => m_localPlayer = this;
