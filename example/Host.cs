@@ -168,6 +168,7 @@ namespace Example
             if (recipe.m_craftingStation && (recipe.m_craftingStation.m_name != station.m_name || recipe.m_minStationLevel > 3)) { Console.WriteLine("The workbench cannot make that."); return; }
             var missing = recipe.m_resources.Where(r => Items.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount).Select(r => $"{r.m_amount} {Name(r.m_resItem.m_itemData)}").ToArray();
             if (missing.Length > 0) { Console.WriteLine("Missing materials: " + string.Join(", ", missing)); return; }
+            if (!Items.CanAddItem(recipe.m_item.m_itemData, recipe.m_amount)) { Console.WriteLine("There is no room in the inventory."); return; }
             foreach (var r in recipe.m_resources) Items.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
             var made = recipe.m_item.m_itemData.Clone(); made.m_stack = recipe.m_amount;
             Items.AddItem(made);

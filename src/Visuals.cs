@@ -171,8 +171,8 @@ namespace UtilityBelt
           && p.GetComponent<ZNetView>().GetZDO().GetOwner() == view.GetZDO().GetOwner()
           && (BeltNetwork.For(p)?.Equipped ?? false) && BeltNetwork.For(p).FindUtility("Demister", true) != 0);
         foreach (Renderer renderer in view.GetComponentsInChildren<Renderer>(true))
-          if (HiddenWispMeshes.Remove(renderer))
-            renderer.forceRenderingOff = false;
+          if (own ? HiddenWispMeshes.Add(renderer) : HiddenWispMeshes.Remove(renderer))
+            renderer.forceRenderingOff = own;
       }
       HiddenWispMeshes.RemoveWhere(r => !r);
     }

@@ -14,7 +14,8 @@ public class LookTests
         Assert.Contains("Status effects: Wishbone, Demister\n", session.Do("toggle 3", "show"));
         Assert.Contains("Status effects: none", session.Do("rclick OdinsBelt", "show"));
         Assert.Contains("Status effects: none", session.Do("rclick OdinsBelt", "die", "show"));
-        session.Do("respawn", "open", "toggle 3", "logout");
+        Assert.Contains("Status effects: none", session.Do("respawn", "rclick OdinsBelt", "show"));
+        session.Do("rclick OdinsBelt", "open", "toggle 3", "logout");
         using var switchedOff = session.Restart("[Server]\nMegingjord slot = false\n");
         var shown = switchedOff.Do("open", "show");
         Assert.Contains("slot 3: BeltStrength [OFF, not clickable]", shown);

@@ -16,7 +16,7 @@ public static class UtilityEffects
         private static void Postfix(Humanoid __instance)
         {
             if ((Object)__instance == Player.m_localPlayer)
-                UtilityEffects.Apply(__instance as Player);
+                UtilityEffects.Update();
         }
     }
 
