@@ -14,12 +14,12 @@ namespace UtilityBelt {
   internal static bool Begin(int slot) {
    var player = Player.m_localPlayer;
    var inventoryGui = InventoryGui.instance;
-   var squire = player ? BeltNetwork.Selected(player) : null;
-   if (!player || !inventoryGui || !BeltUI.Open || BeltNetwork.Busy || Holding || squire?.Get(slot) == null) return false;
+   var belt = player ? BeltNetwork.Selected(player) : null;
+   if (!player || !inventoryGui || !BeltUI.Open || BeltNetwork.Busy || Holding || belt?.Get(slot) == null) return false;
    var existing = typeof(InventoryGui).GetField("m_dragItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(inventoryGui);
    if (existing != null) return false;
-   origin = slot; revision = squire.Revision;
-   var carried = squire.Get(slot).Clone(); carried.m_stack = 1;
+   origin = slot; revision = belt.Revision;
+   var carried = belt.Get(slot).Clone(); carried.m_stack = 1;
    typeof(InventoryGui).GetMethod("SetupDragItem", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(inventoryGui, new object[] { carried, player.GetInventory(), 1 });
    return true;
   }
@@ -42,12 +42,12 @@ namespace UtilityBelt {
 
   static bool DropTo(InventoryGrid grid, Vector2i pos) {
    if (!Holding) return true;
-   var player = Player.m_localPlayer; var squire = player ? BeltNetwork.Selected(player) : null;
+   var player = Player.m_localPlayer; var belt = player ? BeltNetwork.Selected(player) : null;
    if (!player || !grid || grid.GetInventory() != player.GetInventory()) { BeltNetwork.LastMessage = "Drag the item to your inventory."; return false; }
    var inventory = player.GetInventory();
    if (pos.x<0 || pos.y<0 || pos.x>=inventory.GetWidth() || pos.y>=inventory.GetHeight() || inventory.GetItemAt(pos.x,pos.y)!=null) {
     BeltNetwork.LastMessage = "Drop it into an empty inventory slot."; return false; }
-   if (squire==null || squire.Revision!=revision || squire.Get(origin)==null) { Cancel(); BeltNetwork.LastMessage="The belt changed. Pick the item up again."; return false; }
+   if (belt==null || belt.Revision!=revision || belt.Get(origin)==null) { Cancel(); BeltNetwork.LastMessage="The belt changed. Pick the item up again."; return false; }
    int sourceSlot=origin;
    destinationSlot=sourceSlot; destination=pos;
    if (BeltNetwork.Request(2, sourceSlot, "")) Cancel(false);

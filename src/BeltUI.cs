@@ -17,7 +17,7 @@ public static class BeltUI
     static Text status;
     static Text beltStatus;
     static float nextRefresh;
-    static readonly List<(int, Button, Image)> Buttons = new();
+    static readonly List<(int Slot, Button Button, Image Icon)> Buttons = new();
     static readonly Dictionary<int, Button> Activation = new();
 
     public static bool Open => panel && panel.activeSelf;
@@ -130,13 +130,13 @@ public static class BeltUI
         PositionWindow();
         var state = BeltNetwork.Selected(Player.m_localPlayer);
         if (beltStatus) beltStatus.text = state?.Equipped == true ? "Equipped" : "Right-click the belt in inventory to equip it.";
-        foreach (var slot in Buttons)
+        foreach (var cell in Buttons)
         {
-            var item = state?.Get(Actual(slot.Item1));
-            slot.Item3.sprite = item?.GetIcon();
-            slot.Item3.enabled = item != null;
-            slot.Item3.color = BeltDragAndDrop.Holding && BeltDragAndDrop.Origin == Actual(slot.Item1) ? Color.gray : Color.white;
-            slot.Item2.interactable = state != null && BeltNetwork.Ready && !BeltNetwork.Busy;
+            var item = state?.Get(Actual(cell.Slot));
+            cell.Icon.sprite = item?.GetIcon();
+            cell.Icon.enabled = item != null;
+            cell.Icon.color = BeltDragAndDrop.Holding && BeltDragAndDrop.Origin == Actual(cell.Slot) ? Color.gray : Color.white;
+            cell.Button.interactable = state != null && BeltNetwork.Ready && !BeltNetwork.Busy;
         }
         foreach (var pair in Activation)
         {
@@ -253,9 +253,9 @@ public static class BeltUI
             {
                 var state = BeltNetwork.Selected(player);
                 if (state != null)
-                    for (int row = 11; row < 21; row++) if (state.Get(row) == null)
+                    for (int slot = 11; slot < 21; slot++) if (state.Get(slot) == null)
                         {
-                            BeltNetwork.Store(item, row);
+                            BeltNetwork.Store(item, slot);
                             break;
                         }
                 return false;

@@ -308,14 +308,12 @@ namespace UtilityBelt
       AlignToNativeBelt(player, appearance);
       if (Plugin.VisibleParts.Value && Plugin.AttachmentModels.Value)
       {
-        Transform player_bone = root.transform;
-
         ItemDrop.ItemData[] keys = Enumerable.Range(11, 10)
           .Select(state.Get).Where(i => i != null).ToArray();
         if (keys.Length > 0)
         {
           GameObject keyring = new GameObject("Integrated keyring");
-          keyring.transform.SetParent(player_bone, false);
+          keyring.transform.SetParent(root.transform, false);
           keyring.transform.localPosition = new Vector3(-.217f, -.06f, -.025f);
           keyring.transform.localRotation = Quaternion.Euler(90f, -70f, 0f);
           Ring(keyring.transform, "Key ring", .026f, .026f, .005f, .004f, bronze);
@@ -323,7 +321,7 @@ namespace UtilityBelt
           for (int k = 0; k < keys.Length; k++)
           {
             GameObject copiedKey = new GameObject("Side key " + k);
-            copiedKey.transform.SetParent(player_bone, false);
+            copiedKey.transform.SetParent(root.transform, false);
             copiedKey.transform.localPosition = new Vector3(-.228f - (k / 5) * .005f,
               -.100f - (k % 2) * .009f, -.045f + (k % 5) * .015f);
             copiedKey.transform.localRotation = Quaternion.Euler(0f, -70f, (k % 3) * 5f);
@@ -332,12 +330,12 @@ namespace UtilityBelt
         }
         if (state.Utility("Wishbone") is ItemDrop.ItemData)
         {
-          GameObject wisbone = new GameObject("Side native Wishbone");
-          wisbone.transform.SetParent(player_bone, false);
-          wisbone.transform.localPosition = new Vector3(.218f, -.082f, -.090f);
-          wisbone.transform.localRotation = Quaternion.Euler(0f, 70f, -8f);
-          NativeBeltParts.Copy("Wishbone", wisbone.transform, .105f);
-          appearance.WishboneLight = wisbone.AddComponent<Light>();
+          GameObject wishbone = new GameObject("Side native Wishbone");
+          wishbone.transform.SetParent(root.transform, false);
+          wishbone.transform.localPosition = new Vector3(.218f, -.082f, -.090f);
+          wishbone.transform.localRotation = Quaternion.Euler(0f, 70f, -8f);
+          NativeBeltParts.Copy("Wishbone", wishbone.transform, .105f);
+          appearance.WishboneLight = wishbone.AddComponent<Light>();
           appearance.WishboneLight.color = new Color(.1f, .65f, .4f);
           appearance.WishboneLight.intensity = .12f;
           appearance.WishboneLight.range = .18f;
@@ -346,7 +344,7 @@ namespace UtilityBelt
         if (state.Utility("BeltStrength") is ItemDrop.ItemData)
         {
           GameObject strength = new GameObject("Side Megingjord plate");
-          strength.transform.SetParent(player_bone, false);
+          strength.transform.SetParent(root.transform, false);
           strength.transform.localPosition = new Vector3(-.207f, .015f, -.075f);
           strength.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
           NativeBeltParts.MegingjordFront(player, strength.transform);
@@ -367,7 +365,7 @@ namespace UtilityBelt
           if (Items.UtilityPrefabs.Contains(prefab))
             continue;
           GameObject utility = new GameObject("Extra side utility " + prefab);
-          utility.transform.SetParent(player_bone, false);
+          utility.transform.SetParent(root.transform, false);
           utility.transform.localPosition = new Vector3((extraSlot % 2 == 0 ? 1 : -1) * .22f, -.04f - (extraSlot / 2) * .05f, -.13f);
           utility.transform.localRotation = Quaternion.Euler(0f, extraSlot % 2 == 0 ? 90f : -90f, 0f);
           NativeBeltParts.Copy(prefab, utility.transform, .06f);

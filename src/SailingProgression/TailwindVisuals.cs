@@ -19,7 +19,7 @@ namespace SailingProgression {
    foreach (var mesh in attach.GetComponentsInChildren<MeshFilter>()) foreach (var vertex in mesh.sharedMesh.vertices) {
     var point = prefab.transform.InverseTransformPoint(mesh.transform.TransformPoint(vertex));
     if (first) { bounds = new Bounds(point, Vector3.zero); first = false; } else bounds.Encapsulate(point); }
-   var collider2 = prefab.AddComponent<BoxCollider>(); collider2.center = bounds.center; collider2.size = bounds.size + Vector3.one * .008f;
+   var boxCollider = prefab.AddComponent<BoxCollider>(); boxCollider.center = bounds.center; boxCollider.size = bounds.size + Vector3.one * .008f;
    itemData.m_weight = charm ? .5f : 1f;
   }
   static void Materials(GameObject prefab) {
