@@ -45,8 +45,7 @@ namespace UtilityBelt
             RavenBeltModel.ReplaceDrop(item.ItemPrefab);
             item.ItemDrop.m_autoPickup = false;
             item.ItemDrop.m_autoDestroy = false;
-            string iconResource = "OdinsBelt.Icon.png";
-            using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream(iconResource))
+            using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream("OdinsBelt.Icon.png"))
             using (var buffer = new System.IO.MemoryStream())
             {
                 if (stream != null)

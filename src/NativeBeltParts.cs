@@ -10,7 +10,7 @@ namespace UtilityBelt;internal static class NativeBeltParts
   var holder=new GameObject(prefabName+" native belt part"); holder.transform.SetParent(parent,false);
   var worldLod=model.GetComponentsInChildren<LODGroup>(true); var lodRenderers=worldLod.Length>0?worldLod[0].GetLODs().FirstOrDefault().renderers:null;
   foreach(var filter in model.GetComponentsInChildren<MeshFilter>(true)){var renderer=filter.GetComponent<MeshRenderer>();
-   if(!renderer||!filter.sharedMesh||lodRenderers!=null&&lodRenderers.Length>0&&!lodRenderers.Contains((Renderer)renderer))continue;
+   if(!renderer||!filter.sharedMesh||lodRenderers!=null&&lodRenderers.Length>0&&!lodRenderers.Contains(renderer))continue;
    var part=new GameObject(filter.name,typeof(MeshFilter),typeof(MeshRenderer));part.transform.SetParent(holder.transform,false);
    part.transform.localPosition=model.InverseTransformPoint(filter.transform.position);part.transform.localRotation=Quaternion.Inverse(model.rotation)*filter.transform.rotation;
    var ws=filter.transform.lossyScale;var ps=model.lossyScale;part.transform.localScale=new Vector3(ws.x/ps.x,ws.y/ps.y,ws.z/ps.z);

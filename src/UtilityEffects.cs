@@ -15,7 +15,7 @@ public static class UtilityEffects
     {
         private static void Postfix(Humanoid __instance)
         {
-            if ((Object)__instance == Player.m_localPlayer)
+            if (__instance == Player.m_localPlayer)
                 UtilityEffects.Update();
         }
     }
@@ -23,7 +23,7 @@ public static class UtilityEffects
     public static void Update()
     {
         Player player = Player.m_localPlayer;
-        if ((Object)owner != player)
+        if (owner != player)
         {
             Clear();
             owner = player;
@@ -65,7 +65,7 @@ public static class UtilityEffects
 
     public static void Clear()
     {
-        if ((Object)owner)
+        if (owner)
             foreach (int hash in Added) owner.GetSEMan().RemoveStatusEffect(hash);
         Added.Clear();
         owner = null;

@@ -328,7 +328,7 @@ namespace UtilityBelt
             NativeBeltParts.Copy(BeltInventory.Prefab(keys[k]), copiedKey.transform, .064f);
           }
         }
-        if (state.Utility("Wishbone") is ItemDrop.ItemData)
+        if (state.Utility("Wishbone") != null)
         {
           GameObject wishbone = new GameObject("Side native Wishbone");
           wishbone.transform.SetParent(root.transform, false);
@@ -341,7 +341,7 @@ namespace UtilityBelt
           appearance.WishboneLight.range = .18f;
           appearance.WishboneLight.shadows = LightShadows.None;
         }
-        if (state.Utility("BeltStrength") is ItemDrop.ItemData)
+        if (state.Utility("BeltStrength") != null)
         {
           GameObject strength = new GameObject("Side Megingjord plate");
           strength.transform.SetParent(root.transform, false);
@@ -349,7 +349,7 @@ namespace UtilityBelt
           strength.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
           NativeBeltParts.MegingjordFront(player, strength.transform);
         }
-        if (state.Utility("Demister") is ItemDrop.ItemData)
+        if (state.Utility("Demister") != null)
         {
           GameObject dormant = Shape(root.transform, "Dormant side wisp", PrimitiveType.Sphere,
             new Vector3(-.290f, .100f, -.080f), Vector3.one * .026f, new Color(.4f, .75f, .95f));
@@ -372,7 +372,7 @@ namespace UtilityBelt
           extraSlot++;
         }
       }
-      if (!Plugin.AttachmentModels.Value || state.Utility("Lantern") is ItemDrop.ItemData)
+      if (!Plugin.AttachmentModels.Value || state.Utility("Lantern") != null)
       {
         if (Plugin.AttachmentModels.Value)
           appearance.Lamp = NativeBeltParts.MakeLantern(root.transform);
