@@ -206,7 +206,7 @@ namespace UtilityBelt
         public static bool Store(ItemDrop.ItemData item, int slot)
         {
             Player p = Player.m_localPlayer; var state = p ? Selected(p) : null;
-            if (!p || registered == null || slot <= 0 || slot >= 21 || p.IsDead() || p.IsTeleporting() || state == null || !Ready || pending != null || !p.GetInventory().ContainsItem(item) || CurrentItem(p) == null || !SelectedIds.TryGetValue(p.GetPlayerID(), out string id) || id != Identity(CurrentItem(p)) || state.Get(slot) != null || !Plugin.ItemEnabled(item)) return false;
+            if (!p || registered == null || slot <= 0 || slot >= BeltInventory.VisibleCapacity || p.IsDead() || p.IsTeleporting() || state == null || !Ready || pending != null || !p.GetInventory().ContainsItem(item) || CurrentItem(p) == null || !SelectedIds.TryGetValue(p.GetPlayerID(), out string id) || id != Identity(CurrentItem(p)) || state.Get(slot) != null || !Plugin.ItemEnabled(item)) return false;
             var copy = item.Clone(); copy.m_stack = 1;
             if (!BeltInventory.ValidSlot(slot, copy, false)) return false;
             p.RemoveEquipAction(item); p.UnequipItem(item, false);
@@ -320,24 +320,24 @@ namespace UtilityBelt
                 }
                 if (tx.Length != 32 || !Guid.TryParseExact(tx, "N", out _) || Committing.Contains(id)) return;
                 if (state.LastTransaction == tx) { Reply(sender, id, tx, true, state, state.LastReceipt, ""); return; }
-                if (player.GetBool(ZDOVars.s_dead) || revision != state.Revision || slot < 0 || slot >= 43) { Reply(sender, id, tx, false, state, "", "Belt changed. Please try again."); return; }
+                if (player.GetBool(ZDOVars.s_dead) || revision != state.Revision || slot < 0 || slot >= BeltInventory.Capacity) { Reply(sender, id, tx, false, state, "", "Belt changed. Please try again."); return; }
                 var next = BeltInventory.Decode(state.Encode());
                 string receipt = "";
                 bool ok = false;
-                if (action == 1 && slot > 0 && slot < 21 && encoded.Length <= 65536)
+                if (action == 1 && slot > 0 && slot < BeltInventory.VisibleCapacity && encoded.Length <= 65536)
                 {
                     var item = BeltInventory.UnpackItem(encoded);
                     ok = Plugin.ItemEnabled(item) && next.Put(slot, item);
                 }
-                else if ((action == 2 || action == 4) && next.Get(slot) is { } cargo && (action == 2 || slot >= 11))
+                else if ((action == 2 || action == 4) && next.Get(slot) is { } cargo && (action == 2 || slot >= BeltInventory.KeyStart))
                 {
                     if (action == 2) receipt = BeltInventory.PackItem(cargo);
                     next.Inventory.RemoveItem(cargo);
                     ok = true;
                 }
                 else if (action == 3) { int lantern = next.FindUtility("Lantern", false); if (lantern != 0 && Plugin.LanternEnabled.Value) { next.ActiveSlots ^= 1 << lantern; ok = true; } }
-                else if (action == 6 && slot >= 1 && slot <= 10 && next.Get(slot) is { } utility && Plugin.ItemEnabled(utility)) { next.ActiveSlots ^= 1 << slot; ok = true; }
-                else if (action == 7 && int.TryParse(encoded, out int target) && target > 0 && target < 21 && slot > 0 && slot < 21)
+                else if (action == 6 && slot >= 1 && slot <= BeltInventory.UtilityCount && next.Get(slot) is { } utility && Plugin.ItemEnabled(utility)) { next.ActiveSlots ^= 1 << slot; ok = true; }
+                else if (action == 7 && int.TryParse(encoded, out int target) && target > 0 && target < BeltInventory.VisibleCapacity && slot > 0 && slot < BeltInventory.VisibleCapacity)
                 {
                     ItemDrop.ItemData moving = next.Get(slot), displaced = next.Get(target);
                     if (moving != null && BeltInventory.ValidSlot(target, moving, false) && (displaced == null || BeltInventory.ValidSlot(slot, displaced, false)))
@@ -345,7 +345,7 @@ namespace UtilityBelt
                         bool movingActive = next.IsActive(slot), displacedActive = next.IsActive(target);
                         next.Inventory.RemoveItem(moving); if (displaced != null) next.Inventory.RemoveItem(displaced);
                         next.Put(target, moving); if (displaced != null) next.Put(slot, displaced);
-                        if (slot < 11 && target < 11)
+                        if (slot < BeltInventory.KeyStart && target < BeltInventory.KeyStart)
                         {
                             next.ActiveSlots &= ~((1 << slot) | (1 << target));
                             if (movingActive) next.ActiveSlots |= 1 << target;

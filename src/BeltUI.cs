@@ -84,7 +84,7 @@ public static class BeltUI
         beltStatus = Text("", 0, 185f, 360, 18, 14);
         var utility = Text("UTILITY", 0, 166f, 360, 18, 18);
         Activation.Clear();
-        for (int i = 1; i <= 10; i++)
+        for (int i = 1; i <= BeltInventory.UtilityCount; i++)
         {
             int slot = i, column = (i - 1) % 5, row = (i - 1) / 5;
             float x = (column - 2) * 74, y = 105 - row * 87;
@@ -92,7 +92,7 @@ public static class BeltUI
             Slot(slot, x, y, 64);
         }
         var keys = Text("KEYRING", 0, -30f, 360, 22, 18);
-        for (int i = 0; i < 10; i++) Slot(11 + i, (i % 5 - 2) * 74, -80 - i / 5 * 70, 64);
+        for (int i = 0; i < BeltInventory.KeyCount; i++) Slot(BeltInventory.KeyStart + i, (i % 5 - 2) * 74, -80 - i / 5 * 70, 64);
         hint = Text("Drag items in or out. Hover an item for details.", 0, -207f, 370, 48, 13);
         hint.horizontalOverflow = HorizontalWrapMode.Wrap; hint.verticalOverflow = VerticalWrapMode.Truncate;
         status = Text("", 0, -237f, 370, 18, 12);
@@ -167,7 +167,7 @@ public static class BeltUI
     {
         var player = Player.m_localPlayer; if (!player || !hint) return; slot = Actual(slot);
         var item = BeltNetwork.Selected(player)?.Get(slot);
-        string label = slot >= 11 ? "Keys work automatically while equipped." : "Drag items here. Use ON/OFF to activate.";
+        string label = slot >= BeltInventory.KeyStart ? "Keys work automatically while equipped." : "Drag items here. Use ON/OFF to activate.";
         hint.text = item == null ? "Empty slot — " + label : Localization.instance.Localize(item.m_shared.m_name) + " — " + label;
     }
 
@@ -214,8 +214,8 @@ public static class BeltUI
         var player = Player.m_localPlayer;
         var state = player ? BeltNetwork.Selected(player) : null;
         if (state == null) return;
-        int empty = Enumerable.Range(11, 10).FirstOrDefault(s => state.Get(s) == null);
-        if (empty >= 11) ClickActualSlot(empty);
+        int empty = Enumerable.Range(BeltInventory.KeyStart, BeltInventory.KeyCount).FirstOrDefault(s => state.Get(s) == null);
+        if (empty >= BeltInventory.KeyStart) ClickActualSlot(empty);
         else BeltNetwork.LastMessage = "The keyring is full.";
     }
 
@@ -244,7 +244,7 @@ public static class BeltUI
                 var state = BeltNetwork.Selected(player);
                 if (state != null)
                 {
-                    int dest = Enumerable.Range(1, 10).FirstOrDefault(s => state.Get(s) == null);
+                    int dest = Enumerable.Range(1, BeltInventory.UtilityCount).FirstOrDefault(s => state.Get(s) == null);
                     if (dest != 0) BeltNetwork.Store(item, dest);
                 }
                 return false;
@@ -253,7 +253,7 @@ public static class BeltUI
             {
                 var state = BeltNetwork.Selected(player);
                 if (state != null)
-                    for (int slot = 11; slot < 21; slot++) if (state.Get(slot) == null)
+                    for (int slot = BeltInventory.KeyStart; slot < BeltInventory.VisibleCapacity; slot++) if (state.Get(slot) == null)
                         {
                             BeltNetwork.Store(item, slot);
                             break;

@@ -37,7 +37,7 @@ public static class UtilityEffects
         var manager = player.GetSEMan();
         var belt = BeltNetwork.For(player);
         var wanted = new HashSet<int>();
-        for (int slot = 1; slot <= 10; slot++)
+        for (int slot = 1; slot <= BeltInventory.UtilityCount; slot++)
         {
             var item = belt?.Get(slot);
             var effect = item?.m_shared.m_equipStatusEffect;

@@ -308,7 +308,7 @@ namespace UtilityBelt
       AlignToNativeBelt(player, appearance);
       if (Plugin.VisibleParts.Value && Plugin.AttachmentModels.Value)
       {
-        ItemDrop.ItemData[] keys = Enumerable.Range(11, 10)
+        ItemDrop.ItemData[] keys = Enumerable.Range(BeltInventory.KeyStart, BeltInventory.KeyCount)
           .Select(state.Get).Where(i => i != null).ToArray();
         if (keys.Length > 0)
         {
@@ -358,7 +358,7 @@ namespace UtilityBelt
         }
         // Alternate surviving extra utilities so the side isn't packed. Their current inventory order chooses them.
         int extraSlot = 0;
-        foreach (ItemDrop.ItemData item in Enumerable.Range(1, 10).Select(state.Get)
+        foreach (ItemDrop.ItemData item in Enumerable.Range(1, BeltInventory.UtilityCount).Select(state.Get)
           .Where(i => i != null).GroupBy(i => BeltInventory.Prefab(i)).Select(g => g.First()))
         {
           string prefab = BeltInventory.Prefab(item);
