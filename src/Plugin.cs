@@ -22,7 +22,7 @@ namespace UtilityBelt
    LightRange=Config.Bind("Server","Lantern range",7f,new ConfigDescription("Light range in metres.",new AcceptableValueRange<float>(2,12),new ConfigurationManagerAttributes{IsAdminOnly=true}));
    AdditionalKeys=Config.Bind("Server","Additional key prefabs","",new ConfigDescription("Comma-separated modded key prefab names. Lock key prefabs are discovered automatically too.",tags:new ConfigurationManagerAttributes{IsAdminOnly=true}));
    VisibleParts=Config.Bind("Client","Visible belt attachments",true,"Show keys, wishbone, wisp and lantern fittings. The leather belt and functional lantern light remain visible.");
-   Items.Initialize();harmony=new Harmony(Id);harmony.PatchAll();Logger.LogInfo("Odin’s Belt 0.2.5 loaded.");
+   Items.Initialize();harmony=new Harmony(Id);harmony.PatchAll();Logger.LogInfo("Odin’s Belt "+Version+" loaded.");
    AttachmentModels=Config.Bind("Appearance","Show attached item models",false,"Optional side attachments. Off by default to keep the raven belt design unobstructed.");
   }
   void Update(){Persistence.Drain();BeltUI.Update();if(Time.unscaledTime<nextTick)return;nextTick=Time.unscaledTime+.25f;BeltNetwork.Update();UtilityEffects.Update();Visuals.Update();}
